@@ -12,4 +12,4 @@ done
 cp 002_part/bin/Release/net48/ZalneraSetup.exe build/
 cp 001_part/bin/Release/net48/ZalneraStation.exe stubs/ZalneraStation.exe.config build/station/
 cp stubs/WebView2.WinForms/bin/Release/net48/Microsoft.Web.WebView2.*.dll build/station/
-cp tests/bin/Release/net48/Tests.exe build/
+cp tests/bin/Release/net48/Tests.exe build/station/
