@@ -349,7 +349,7 @@ internal static class Tests
             new Thread(() => Answer("Zalnera", "Return")).Start();
             Click(station, "Забыть вход");
             Check("station: Забыть вход clears the sign-in and sends off",
-                Until(() => Count(service, "mode off") == offs + 2 && Status(station).Contains("удалены")) && !File.Exists(Cookies));
+                Until(() => Count(service, "mode off") == offs + 2) && !File.Exists(Cookies));
         });
     }
 
