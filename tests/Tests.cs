@@ -383,7 +383,6 @@ internal static class Tests
             fd = memfd_create("zalnera-page", 0);
             ftruncate(fd, 4096);
             page = mmap(IntPtr.Zero, (UIntPtr)4096, 3, 1, fd, 0);
-            if (Directory.Exists(Profile)) Directory.Delete(Profile, true);
             Connect();
             Restart();
         }
