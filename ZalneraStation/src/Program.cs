@@ -554,17 +554,17 @@ internal class Station : Form
         version = now;
         // Expects five fields: host|key|key|mode|db; for example host|64 hex|64 hex|0|-12 gives a
         // station config with db -12.
-        var x = raw.Split('|');
-        if (x.Length != 5 || (x[0] != "https://zalnera.example" && x[0] != "http://localhost:5180" && x[0] != "http://localhost:5197") ||
-            !Regex.IsMatch(x[1], "^[a-f0-9]{64}$") || !Regex.IsMatch(x[2], "^[a-f0-9]{64}$"))
+        var fields = raw.Split('|');
+        if (fields.Length != 5 || (fields[0] != "https://zalnera.example" && fields[0] != "http://localhost:5180" && fields[0] != "http://localhost:5197") ||
+            !Regex.IsMatch(fields[1], "^[a-f0-9]{64}$") || !Regex.IsMatch(fields[2], "^[a-f0-9]{64}$"))
             return null;
         int mode;
-        if (!int.TryParse(x[3], out mode) || mode < 0 || mode > 2) return null;
+        if (!int.TryParse(fields[3], out mode) || mode < 0 || mode > 2) return null;
         int db;
-        if (!int.TryParse(x[4], out db) || db < -61 || db > 0) return null;
+        if (!int.TryParse(fields[4], out db) || db < -61 || db > 0) return null;
         // Only mode 0 gives a config; modes 1 and 2 pass the range check but still yield null.
         if (mode != 0) return null;
-        return new Config { host = x[0], obs = x[1], guest = x[2], mode = "station", db = db };
+        return new Config { host = fields[0], obs = fields[1], guest = fields[2], mode = "station", db = db };
     }
 
     /// <summary>
