@@ -254,19 +254,19 @@ internal class Station : Form
             core.Settings.AreDevToolsEnabled = false;
             // Downloads are refused and navigation is limited to hosts accepted by Allowed; popups
             // open in the same view, and only when allowed.
-            core.DownloadStarting += (a, b) => b.Cancel = true;
-            core.NavigationStarting += (a, b) =>
+            core.DownloadStarting += (s, e) => e.Cancel = true;
+            core.NavigationStarting += (s, e) =>
             {
-                if (!Allowed(b.Uri)) b.Cancel = true;
+                if (!Allowed(e.Uri)) e.Cancel = true;
             };
-            core.NewWindowRequested += (a, b) =>
+            core.NewWindowRequested += (s, e) =>
             {
-                b.Handled = true;
-                if (Allowed(b.Uri)) core.Navigate(b.Uri);
+                e.Handled = true;
+                if (Allowed(e.Uri)) core.Navigate(e.Uri);
             };
-            core.NavigationCompleted += (a, b) =>
+            core.NavigationCompleted += (s, e) =>
             {
-                if (!b.IsSuccess)
+                if (!e.IsSuccess)
                 {
                     status.Text = "Не удалось открыть Яндекс. Нажмите «Яндекс Музыка» для повтора.";
                 }
